@@ -775,7 +775,8 @@ namespace TrackIt.Core.DirectoryImporter
                 // Get the members of the class
                 object optionalMembers = schemaType.InvokeMember("OptionalProperties",
                           System.Reflection.BindingFlags.GetProperty |
-                          System.Reflection.BindingFlags.Public, null,
+                          System.Reflection.BindingFlags.Public |
+                          System.Reflection.BindingFlags.Instance, null,
                           schema.NativeObject, null);
                 if (optionalMembers is ICollection)
                 {
@@ -787,7 +788,8 @@ namespace TrackIt.Core.DirectoryImporter
 
                 object mandatoryMembers = schemaType.InvokeMember("MandatoryProperties",
                             System.Reflection.BindingFlags.GetProperty |
-                            System.Reflection.BindingFlags.Public, null,
+                            System.Reflection.BindingFlags.Public |
+                            System.Reflection.BindingFlags.Instance, null,
                             schema.NativeObject, null);
                 if (mandatoryMembers is ICollection)
                 {
