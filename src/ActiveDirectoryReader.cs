@@ -36,6 +36,16 @@ namespace TrackIt.Core.DirectoryImporter
 		}
 
 		/// <summary>
+		/// Initializes a new instance of the <see cref="ActiveDirectoryReader"/> class that uses
+		/// the specified filter instead of its own.
+		/// </summary>
+		/// <param name="directoryLocation">The directory location.</param>
+		/// <param name="filter">The LDAP filter to be used when querying the directory.</param>
+		public ActiveDirectoryReader( DirectoryLocation directoryLocation, string filter ) : base( directoryLocation, filter )
+		{
+		}
+
+		/// <summary>
 		/// Gets the LDAP search base to set for the specified item.
 		/// </summary>
 		/// <param name="item">The item.</param>

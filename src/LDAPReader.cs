@@ -168,6 +168,16 @@ namespace TrackIt.Core.DirectoryImporter
             : base(directoryLocation)
         {
         }
+
+        /// <summary>
+        /// Create a new LDAP tree reader using the specified filter.
+        /// </summary>
+        /// <param name="directoryLocation">Directory from which to create object tree.</param>
+        /// <param name="filter">LDAP filter to be used when querying the directory.</param>
+        public LDAPReader(DirectoryLocation directoryLocation, string filter)
+            : base(directoryLocation, filter)
+        {
+        }
         #endregion Ctors
 
         #region IDisposable Members
