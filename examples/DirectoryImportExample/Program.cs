@@ -16,6 +16,8 @@ namespace DirectoryImportExample
     {
         public static void Main()
         {
+            // Script paths in the configuration are relative to the program's folder.
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             string systemLogPath = Path.Combine(AppContext.BaseDirectory, SystemLogHelper.LogFileName);
             long systemLogStart = File.Exists(systemLogPath) ? new FileInfo(systemLogPath).Length : 0;
 
@@ -29,7 +31,6 @@ namespace DirectoryImportExample
                 }
 
                 DirectoryImportManager.ValidateFieldMappings(location);
-                location.ScriptPath = Path.Combine(AppContext.BaseDirectory, location.ScriptPath);
                 var state = new DirectoryImportState { ScriptText = DirectoryImportManager.LoadScriptText(location) };
                 using (DirectoryReaderBase reader = DirectoryImportManager.CreateReader(location))
                 {
