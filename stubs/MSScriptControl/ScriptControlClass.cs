@@ -15,7 +15,6 @@ namespace MSScriptControl
 {
     public class ScriptControlClass
     {
-        private readonly Dictionary<string, object> _objects = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private readonly List<object> _globalObjects = new List<object>();
         private string _language;
 
@@ -38,12 +37,10 @@ namespace MSScriptControl
         public Error Error { get; private set; }
 
         /// <summary>
-        /// Makes the object callable by name; with addMembers its methods are callable by their
-        /// bare names too.
+        /// With addMembers, the object's public methods become callable by their bare names.
         /// </summary>
         public void AddObject(string name, object obj, bool addMembers)
         {
-            _objects[name] = obj;
             _globalObjects.Remove(obj);
             if (addMembers)
             {
@@ -77,23 +74,10 @@ namespace MSScriptControl
 
         private object Call(string name, List<object> arguments)
         {
-            object target = null;
-            string methodName = name;
-            int dot = name.IndexOf('.');
-            if (dot > 0)
-            {
-                if (!_objects.TryGetValue(name.Substring(0, dot), out target))
-                {
-                    throw new ScriptException("Object required: '" + name.Substring(0, dot) + "'");
-                }
-                methodName = name.Substring(dot + 1);
-            }
-
-            IEnumerable<object> targets = target == null ? _globalObjects : new[] { target };
-            foreach (object candidate in targets)
+            foreach (object candidate in _globalObjects)
             {
                 MethodInfo method = candidate.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                    .FirstOrDefault(m => string.Equals(m.Name, methodName, StringComparison.OrdinalIgnoreCase)
+                    .FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase)
                                          && m.GetParameters().Length == arguments.Count);
                 if (method == null)
                 {
@@ -112,7 +96,7 @@ namespace MSScriptControl
                     throw new ScriptException(e.InnerException.Message);
                 }
             }
-            throw new ScriptException("Type mismatch: '" + name + "'");
+            throw new ScriptException("Object doesn't support this property or method: '" + name + "'");
         }
 
         private static object ConvertArgument(object value, Type type)
@@ -278,7 +262,7 @@ namespace MSScriptControl
             private string ReadName()
             {
                 int start = _index;
-                while (_index < _text.Length && (char.IsLetterOrDigit(_text[_index]) || _text[_index] == '_' || _text[_index] == '.'))
+                while (_index < _text.Length && (char.IsLetterOrDigit(_text[_index]) || _text[_index] == '_'))
                 {
                     _index++;
                 }

@@ -14,20 +14,13 @@ namespace System.DirectoryServices.ActiveDirectory
     public enum DirectoryContextType
     {
         Domain,
-        Forest,
-        DirectoryServer,
-        ConfigurationSet,
-        ApplicationPartition
+        DirectoryServer
     }
 
     [Flags]
     public enum LocatorOptions
     {
-        ForceRediscovery = 1,
-        KdcRequired = 1024,
-        TimeServerRequired = 2048,
-        WriteableRequired = 4096,
-        AvoidSelf = 16384
+        ForceRediscovery = 1
     }
 
     public class DirectoryContext
@@ -39,15 +32,13 @@ namespace System.DirectoryServices.ActiveDirectory
 
         public DirectoryContext(DirectoryContextType contextType, string name, string username, string password)
         {
-            ContextType = contextType;
             Name = name;
             UserName = username;
             Password = password;
         }
 
-        public DirectoryContextType ContextType { get; private set; }
         public string Name { get; private set; }
-        public string UserName { get; private set; }
+        internal string UserName { get; private set; }
         internal string Password { get; private set; }
     }
 

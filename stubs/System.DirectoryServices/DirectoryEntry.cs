@@ -13,16 +13,7 @@ namespace System.DirectoryServices
     [Flags]
     public enum AuthenticationTypes
     {
-        None = 0,
-        Secure = 1,
-        Encryption = 2,
-        ReadonlyServer = 4,
-        Anonymous = 16,
-        FastBind = 32,
-        Signing = 64,
-        Sealing = 128,
-        Delegation = 256,
-        ServerBind = 512
+        None = 0
     }
 
     public class DirectoryEntry : IDisposable
@@ -61,7 +52,7 @@ namespace System.DirectoryServices
 
         public string Path { get; private set; }
 
-        public AuthenticationTypes AuthenticationType { get; set; }
+        public AuthenticationTypes AuthenticationType { get; private set; }
 
         /// <summary>
         /// The first RDN of the entry's DN, e.g. "ou=People" for ou=People,dc=example,dc=test.
