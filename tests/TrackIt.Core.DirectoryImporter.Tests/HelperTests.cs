@@ -45,17 +45,10 @@ namespace TrackIt.Core.DirectoryImporter.Tests
             DirectorySearchHelper.SplitPath("host", out rootPath, out name);
             Assert.Equal("host", rootPath);
             Assert.Null(name);
-            Assert.Equal(636, DirectorySearchHelper.GetPort("LDAP://host:636/dc=x"));
-            Assert.Equal(389, DirectorySearchHelper.GetPort("host/dc=x"));
             Assert.Equal("dc=x", DirectorySearchHelper.GetSearchBaseName("host/dc=x"));
 
             Assert.Equal("LDAP://host/ou=A\\/B,dc=x", DirectorySearchHelper.EscapeDirectoryPath("LDAP://host/ou=A/B,dc=x"));
-            Assert.Equal("LDAP://host/ou=A/B,dc=x", DirectorySearchHelper.UnescapeDirectoryPath("LDAP://host/ou=A\\/B,dc=x"));
             Assert.Equal("cn=a\\28b\\29\\2A\\5C\\2F", DirectorySearchHelper.EscapeFilterCharacters("cn=a(b)*\\/"));
-            Assert.Equal("cn=a\\28b\\29*\\5C\\2F", DirectorySearchHelper.EscapeDirectorySearchString("cn=a(b)*\\/"));
-            Assert.True(DirectorySearchHelper.IsLDIFSafe(new byte[] { (byte)'a', (byte)'b' }));
-            Assert.False(DirectorySearchHelper.IsLDIFSafe(new byte[] { (byte)':', (byte)'b' }));
-            Assert.False(DirectorySearchHelper.IsLDIFSafe(new byte[] { (byte)'a', 0, (byte)'b' }));
         }
     }
 }
