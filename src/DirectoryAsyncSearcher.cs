@@ -47,6 +47,8 @@ namespace TrackIt.Core.DirectoryImporter
             request.TimeLimit = new TimeSpan(12, 0, 0);
 
             info.Request = request;
+            // A failure of an earlier search on this searcher must not hold back this one's completion.
+            SearchFailed = false;
 
             IAsyncResult result = _connect.BeginSendRequest(request, TimeSpan.FromDays(1),
                                                             PartialResultProcessing.ReturnPartialResultsAndNotifyCallback,
@@ -99,9 +101,7 @@ namespace TrackIt.Core.DirectoryImporter
                     Log.Warn(exception, "Error [{0}] when performing AsyncSearch on DN='{1}', Filter='{2}'. Will restart search", exception.Message, info.Request.DistinguishedName, info.Request.Filter);
                     SearchFailed = true;
                 }
-                // This null page reports the failure. Afterwards the common path below still calls
-                // ProcessResponse with the null response, so subscribers get two null pages.
-                ProcessResponse(null, info);
+                // The common path below reports the failure with one null page.
             }
             catch (Exception exception)
             {
@@ -166,7 +166,7 @@ namespace TrackIt.Core.DirectoryImporter
         }
 
         /// <summary>
-        /// This aborts every request ever started, including ones that have already finished.
+        /// This aborts the requests that have not finished yet.
         /// </summary>
         public override void Dispose()
         {
@@ -174,7 +174,10 @@ namespace TrackIt.Core.DirectoryImporter
             {
                 foreach(IAsyncResult result in _results)
                 {
-                    _connect.Abort(result);
+                    if (!result.IsCompleted)
+                    {
+                        _connect.Abort(result);
+                    }
                 }
             }
         }

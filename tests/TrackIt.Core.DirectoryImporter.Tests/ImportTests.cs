@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.DirectoryServices.Protocols;
 using System.Linq;
+using System.Threading;
 using TrackIt.Core.DirectoryImporter;
 using Xunit;
 
@@ -90,6 +92,36 @@ namespace TrackIt.Core.DirectoryImporter.Tests
             DirectoryObject ann = results.First(o => o.GetFieldValue("sAMAccountName") == "aadmin");
             Assert.Equal("|objectSid='S-1-5-21-1000-2000-3000-1104'|", reader.BuildKey(ann));
             Assert.Equal("20240107120001.0Z", DirectoryImportManager.GetAllDirectoryLocations().Single(l => l.Name == "AD Corp").IncrementalImportCookie);
+        }
+
+        [Fact]
+        public void StreamingSearcherReportsAFailureOnceAndSearchesAgain()
+        {
+            int failures = 0;
+            var failed = new ManualResetEvent(false);
+            var completed = new ManualResetEvent(false);
+            using (LdapConnection connection = DirectorySearchHelper.CreateLdapConnection(DirectoryServer.LdapLocation("127.0.0.1/dc=example,dc=test")))
+            {
+                var searcher = new DirectoryAsyncSearcher(connection);
+                searcher.PageCompleted += (sender, e) =>
+                {
+                    if (e.SearchResults == null)
+                    {
+                        Interlocked.Increment(ref failures);
+                        failed.Set();
+                    }
+                };
+                searcher.SearchCompleted += (sender, e) => completed.Set();
+
+                searcher.BeginPagedSearch("ou=Nowhere,dc=example,dc=test", "(objectClass=*)", null, 50, new DirectoryAsyncSearchInfo(null));
+                Assert.True(failed.WaitOne(10000));
+                Assert.True(searcher.SearchFailed);
+                searcher.BeginPagedSearch("ou=People,dc=example,dc=test", "(uid=jsmith)", null, 50, new DirectoryAsyncSearchInfo(null));
+
+                Assert.True(completed.WaitOne(10000));
+                Assert.Equal(1, failures);
+                searcher.Dispose();
+            }
         }
 
         [Fact]
