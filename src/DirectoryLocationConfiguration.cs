@@ -340,6 +340,8 @@ namespace TrackIt.Core.DirectoryImporter
 			{
 				var section = GetOrCreateSubsection(ComponentRootSection, _sectionName);
 				var locationListSection = GetOrCreateSubsection(section, _locationList);
+				// The list is written anew, so removed locations are not loaded again.
+				locationListSection.DeleteAllParameters();
 
 				var counter = 0;
 				foreach (var location in _directoryLocations)
@@ -396,6 +398,9 @@ namespace TrackIt.Core.DirectoryImporter
 			//Only set for AD so that non-AD configurations keep the current value
 			if (location.DirectoryType == DirectoryType.ActiveDirectory)
 				locationSection.SetParameterValue(_shouldPrependDomainName, location.ShouldPrependDomainName.ToString());
+
+			locationSection.SetParameterValue(_fetchAllSchemaFields, location.FetchAllSchemaFields.ToString());
+			locationSection.SetParameterValue(_skipExtraValidation, location.SkipExtraValidation.ToString());
 
 			// When incremental import is off, the previously stored cookie is left in place.
 			if (location.IncrementalImport)

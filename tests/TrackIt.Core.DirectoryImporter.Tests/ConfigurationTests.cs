@@ -44,6 +44,8 @@ namespace TrackIt.Core.DirectoryImporter.Tests
             var location = DirectoryServer.LdapLocation("127.0.0.1/ou=People,dc=example,dc=test");
             location.Name = "Saved";
             location.ScriptPath = "saved.vbs";
+            location.FetchAllSchemaFields = true;
+            location.SkipExtraValidation = true;
             location.UserItems.Add(new UserImportItem(DirectoryObjectClass.User, "People", "LDAP://127.0.0.1/ou=People,dc=example,dc=test", LicenseAllocationType.Concurrent));
             location.UserFields.Add(new ImportField("Title", "TITLE", "title", null, "none", false, true, false, true, 12));
             var anonymous = new DirectoryLocation(DirectoryType.LDAP, "127.0.0.1", null, null) { IsEnabled = false };
@@ -59,9 +61,15 @@ namespace TrackIt.Core.DirectoryImporter.Tests
             Assert.Equal(new[] { "Saved", "location0" }, readBack.Select(l => l.Name));
             Assert.Equal(location, readBack[0]);
             Assert.Equal(DirectoryServer.Password, readBack[0].DecryptedPassword);
+            Assert.True(readBack[0].FetchAllSchemaFields && readBack[0].SkipExtraValidation);
             Assert.Equal<ImportItem>(location.UserItems[0], readBack[0].UserItems[0]);
             Assert.True(location.UserFields.Equals(readBack[0].UserFields));
             Assert.Equal(anonymous, readBack[1]);
+
+            configuration = new DirectoryImporterConfigurationManager().LocationConfiguration;
+            configuration.DirectoryLocations.RemoveAt(1);
+            configuration.Save(false);
+            Assert.Equal(new[] { "Saved" }, DirectoryImportManager.GetAllDirectoryLocations().Select(l => l.Name));
         }
 
         [Fact]
