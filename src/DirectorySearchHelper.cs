@@ -765,7 +765,7 @@ namespace TrackIt.Core.DirectoryImporter
 			        result = TestLocationConfigurationResult.ResultBadServerPath;
 			    }
 			    else if (!directoryLocation.SkipExtraValidation &&
-			             !CanFindAnObject(root, directoryLocation.UserObjectClass))
+			             !CanFindAnObject(root, directoryLocation.GetUserObjectClass()))
 			    {
 			        result = TestLocationConfigurationResult.ResultBadUserObjectClass;
 			    }

@@ -47,6 +47,8 @@ namespace TrackIt.Core.DirectoryImporter.Tests
                 DirectorySearchHelper.TestLocationConfiguration(DirectoryServer.LdapLocation("127.0.0.1/ou=Nowhere,dc=example,dc=test")));
             Assert.Equal(TestLocationConfigurationResult.ResultBadUserObjectClass, DirectorySearchHelper.TestLocationConfiguration(badClass));
             Assert.Equal(TestLocationConfigurationResult.ResultSuccess, DirectorySearchHelper.TestLocationConfiguration(skippedClassCheck));
+            Assert.Equal(TestLocationConfigurationResult.ResultSuccess, DirectorySearchHelper.TestLocationConfiguration(
+                new DirectoryLocation(DirectoryType.LDAP, "127.0.0.1/dc=example,dc=test", DirectoryServer.AdminDn, DirectoryServer.Password)));
             Assert.Equal(TestLocationConfigurationResult.ResultBadDomainName, DirectorySearchHelper.TestLocationConfiguration(
                 new DirectoryLocation(DirectoryType.ActiveDirectory, "no-such-domain.invalid", DirectoryServer.AdminDn, DirectoryServer.Password)));
         }
