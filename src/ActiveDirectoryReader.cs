@@ -299,7 +299,7 @@ namespace TrackIt.Core.DirectoryImporter
 					, DirectorySearchHelper.GetADServerName( directoryLocation )
 					, directoryLocation.UserName
 					, directoryLocation.DecryptedPassword );
-				ActiveDirectorySchemaClass schema = ActiveDirectorySchemaClass.FindByName( directoryContext, "user" );
+				using ActiveDirectorySchemaClass schema = ActiveDirectorySchemaClass.FindByName( directoryContext, "user" );
 
 				// Get the attribute name for every attribute.
 				var schemaAttributes = new StringList();

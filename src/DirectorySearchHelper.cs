@@ -167,7 +167,7 @@ namespace TrackIt.Core.DirectoryImporter
 
             ImportItem subgroup = NextSubgroup();
 
-            _searcher = null;
+            ReleaseResources();
 
 			_filter = BuildFilter( _consumer.CalculateItemFilter(subgroup), _consumer.DirectoryLocation, DirectoryImporterConstants.IncrementalImportClauseFormat);
 			_baseDN = _consumer.GetSearchBase(subgroup);
@@ -229,7 +229,7 @@ namespace TrackIt.Core.DirectoryImporter
                 _searcher.SearchCompleted -= OnSearchCompleted;
             }
             ++_searcherLevel;
-            _searcher = null;
+            ReleaseResources();
             StartSearch();
         }
 
@@ -457,7 +457,7 @@ namespace TrackIt.Core.DirectoryImporter
                 string searchBaseName;
                 SplitPath(path, out rootPath, out searchBaseName);
 
-                DirectoryEntry directoryEntry = GetDirectoryEntry(rootPath, directoryLocation.UserName,
+                using DirectoryEntry directoryEntry = GetDirectoryEntry(rootPath, directoryLocation.UserName,
                     directoryLocation.DecryptedPassword);
 
                 return RetrieveDistinguishedName(directoryEntry);
@@ -529,7 +529,8 @@ namespace TrackIt.Core.DirectoryImporter
 		public static string GetDomainController(string domainName, string username, string password)
 		{
 			DirectoryContext context = GetDirectoryContext(DirectoryContextType.Domain, domainName, username, password);
-			return DomainController.FindOne(context, LocatorOptions.ForceRediscovery).Name;
+			using DomainController domainController = DomainController.FindOne(context, LocatorOptions.ForceRediscovery);
+			return domainController.Name;
 		}
 		
 		public static DirectoryContext GetDirectoryContext(DirectoryContextType contextType, string location, string username, string password)
@@ -656,10 +657,10 @@ namespace TrackIt.Core.DirectoryImporter
 
 			try
 			{
-				LdapConnection connection = CreateLdapConnection(location);
+				using LdapConnection connection = CreateLdapConnection(location);
 				connection.Bind();
 
-				DirectoryEntry searchRoot = GetDirectoryEntry( location );
+				using DirectoryEntry searchRoot = GetDirectoryEntry( location );
 				//find root
 				string name = searchRoot.Name;
 
@@ -759,7 +760,7 @@ namespace TrackIt.Core.DirectoryImporter
 
 			if (directoryLocation.DirectoryType != DirectoryType.ActiveDirectory)
 			{
-			    DirectoryEntry root = GetDirectoryEntry(directoryLocation);
+			    using DirectoryEntry root = GetDirectoryEntry(directoryLocation);
 			    if (!CanFindAnObject(root, "*"))
 			    {
 			        result = TestLocationConfigurationResult.ResultBadServerPath;

@@ -346,9 +346,9 @@ namespace TrackIt.Core.DirectoryImporter
             importItem.FullPath = fullPath;
             try
             {
-                DirectoryEntry entry = DirectorySearchHelper.GetDirectoryEntry(fullPath,
-                                                                               DirectoryLocation.UserName,
-                                                                               DirectoryLocation.DecryptedPassword);
+                using DirectoryEntry entry = DirectorySearchHelper.GetDirectoryEntry(fullPath,
+                                                                                     DirectoryLocation.UserName,
+                                                                                     DirectoryLocation.DecryptedPassword);
                 // Any class other than the configured user class, compared case-insensitively, is
                 // treated as a group.
                 importItem.ObjectClass = string.Equals(entry.SchemaClassName, DirectoryLocation.GetUserObjectClass(),
@@ -926,7 +926,7 @@ namespace TrackIt.Core.DirectoryImporter
         {
             try
             {
-                LdapConnection connection = DirectorySearchHelper.CreateLdapConnection(directoryLocation);
+                using LdapConnection connection = DirectorySearchHelper.CreateLdapConnection(directoryLocation);
 
                 // We can now issue LDAP queries.  First we need to get the directory that holds the schema 
                 // information.  We start by going to the root directory entry and looking for the

@@ -42,7 +42,7 @@ namespace System.DirectoryServices.ActiveDirectory
         internal string Password { get; private set; }
     }
 
-    public class DomainController
+    public class DomainController : IDisposable
     {
         private DomainController(string name)
         {
@@ -68,6 +68,13 @@ namespace System.DirectoryServices.ActiveDirectory
             {
             }
             throw new ActiveDirectoryObjectNotFoundException("A domain controller could not be found for domain '" + context.Name + "'.");
+        }
+
+        /// <summary>
+        /// Nothing to release: the stand-in holds no connection.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 
@@ -110,7 +117,7 @@ namespace System.DirectoryServices.ActiveDirectory
         public string Name { get; private set; }
     }
 
-    public class ActiveDirectorySchemaClass
+    public class ActiveDirectorySchemaClass : IDisposable
     {
         private readonly string[] _properties;
 
@@ -153,6 +160,13 @@ namespace System.DirectoryServices.ActiveDirectory
         public ActiveDirectorySchemaProperty[] GetAllProperties()
         {
             return _properties.Select(name => new ActiveDirectorySchemaProperty(name)).ToArray();
+        }
+
+        /// <summary>
+        /// Nothing to release: FindByName closes its connection once the class is read.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 

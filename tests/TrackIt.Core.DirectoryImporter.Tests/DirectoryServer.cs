@@ -52,6 +52,19 @@ namespace TrackIt.Core.DirectoryImporter.Tests
         }
 
         /// <summary>
+        /// The connections to the directory server that this process holds open: its sockets that
+        /// /proc/net/tcp lists as established (01) to port 389 (0185).
+        /// </summary>
+        public static int OpenConnections()
+        {
+            var sockets = File.ReadLines("/proc/net/tcp").Skip(1)
+                .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                .Where(fields => fields[2].EndsWith(":0185") && fields[3] == "01")
+                .Select(fields => "socket:[" + fields[9] + "]").ToList();
+            return new DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Count(fd => sockets.Contains(fd.LinkTarget));
+        }
+
+        /// <summary>
         /// The system log entries written while the action ran.
         /// </summary>
         public static string SystemLogOf(Action action)

@@ -54,9 +54,11 @@ namespace TrackIt.Core.DirectoryImporter.Tests
         public void LdapImportReadsAContainerAndNestedGroupsOfBothKinds()
         {
             DirectoryLocation ldap = DirectoryServer.Location("LDAP People");
+            int openConnections = DirectoryServer.OpenConnections();
 
             DirectoryObjectCollection results = Import(DirectoryImportManager.CreateReader(ldap));
 
+            Assert.InRange(DirectoryServer.OpenConnections(), 0, openConnections);
             Assert.Equal(new[] { "alee", "bwhite", "ckim", "jsmith", "mjones" }, Values(results, ItemType.User, "uid"));
             Assert.Equal(new[] { "alee", "jsmith", "mjones" }, Values(results, ItemType.Technician, "uid"));
             Assert.All(results.Where(o => o.ItemType == ItemType.Technician), o => Assert.Equal(LicenseAllocationType.Named, o.LicenseAllocation));
