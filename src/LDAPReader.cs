@@ -83,13 +83,14 @@ namespace TrackIt.Core.DirectoryImporter
                                 RequiredAttributes = ParseAttributes(attributesList, index + 1);
                                 // Skips the parenthesised list. For "MUST ( cn $ sn )", two names
                                 // span five tokens, "(", cn, "$", sn, ")", which is 2*2+1. The
-                                // index lands on ")", and the loop increment moves past it.
-                                index += RequiredAttributes.Count * 2 + 1;
+                                // index lands on ")", and the loop increment moves past it. A
+                                // single name without parentheses, as in "MUST cn", is one token.
+                                index += RequiredAttributes.Count == 0 || attributesList[index + 1] == "(" ? RequiredAttributes.Count * 2 + 1 : 1;
                                 break;
 
                             case OptionalAttributesParam:
                                 OptionalAttributes = ParseAttributes(attributesList, index + 1);
-                                index += OptionalAttributes.Count * 2 + 1;
+                                index += OptionalAttributes.Count == 0 || attributesList[index + 1] == "(" ? OptionalAttributes.Count * 2 + 1 : 1;
                                 break;
                         }
                     }
@@ -98,11 +99,13 @@ namespace TrackIt.Core.DirectoryImporter
 
             /// <summary>
             /// Collects names starting at the given token until a ")" token. "(" and "$" are
-            /// separators only; any parentheses stuck to a name are trimmed off.
+            /// separators only; any parentheses stuck to a name are trimmed off. A list that does
+            /// not start with "(" is a single name.
             /// </summary>
             private StringList ParseAttributes(string[] attributesList, int index)
             {
                 StringList attributes = new StringList();
+                bool isSingleName = index < attributesList.Length && attributesList[index] != "(";
 
                 bool foundEndOfAttribute = false;
                 while (!foundEndOfAttribute && index < attributesList.Length)
@@ -128,6 +131,7 @@ namespace TrackIt.Core.DirectoryImporter
                             default:
                                 {
                                     attributes.Add(nextAttributeName.Trim(new char[] { '(', ')' }));
+                                    foundEndOfAttribute = isSingleName;
                                 }
                                 break;
                         }
