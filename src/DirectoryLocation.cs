@@ -27,6 +27,7 @@ namespace TrackIt.Core.DirectoryImporter
 		///<summary>
 		///Represents the password in a plain, decrypted format
 		///</summary>
+		[XmlIgnore]
 		public string DecryptedPassword
 		{
 			// Every read decrypts and every write encrypts, so RawPassword is the only stored form
