@@ -47,8 +47,6 @@ namespace TrackIt.Core.DirectoryImporter
             request.TimeLimit = new TimeSpan(12, 0, 0);
 
             info.Request = request;
-            // A failure of an earlier search on this searcher must not hold back this one's completion.
-            SearchFailed = false;
 
             IAsyncResult result = _connect.BeginSendRequest(request, TimeSpan.FromDays(1),
                                                             PartialResultProcessing.ReturnPartialResultsAndNotifyCallback,
@@ -70,6 +68,9 @@ namespace TrackIt.Core.DirectoryImporter
             try
             {
                 response = _connect.GetPartialResults(result);
+                // Results that arrive clear the failure of an earlier search on this searcher, which
+                // would otherwise hold back this search's completion.
+                SearchFailed = false;
             }
             catch (LdapException exception)
             {
