@@ -17,7 +17,7 @@ namespace TrackIt.Core.DirectoryImporter
         /// <summary>
         /// LDAP client-side timeout result code.
         /// </summary>
-        private const int ClientTimeoutCode = 85;
+        private const int ClientTimeoutCode = (int)LdapError.TimeOut;
         /// <summary>
         /// Every request started is kept here, so Dispose can abort the requests that are still
         /// pending.

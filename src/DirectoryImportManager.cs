@@ -187,28 +187,28 @@ namespace TrackIt.Core.DirectoryImporter
 			switch (result)
 			{
 				case TestLocationConfigurationResult.ResultSuccess:
-					labelId = 7078;
+					labelId = DirectoryImporterConstants.LoginTestSucceededMessageId;
 					break;
 				case TestLocationConfigurationResult.ResultBadUserObjectClass:
-					labelId = 7081;
+					labelId = DirectoryImporterConstants.LoginTestFailedBadUserClassMessageId;
 					break;
 				case TestLocationConfigurationResult.ResultAuthenticationFailed:
-					labelId = 7082;
+					labelId = DirectoryImporterConstants.LoginTestAuthenticationFailedMessageId;
 					break;
 				case TestLocationConfigurationResult.ResultAnonymousAuthenticationFailed:
-					labelId = 7083;
+					labelId = DirectoryImporterConstants.LoginTestAnonymousAuthenticationFailedMessageId;
 					break;
 				case TestLocationConfigurationResult.ResultBadServerPath:
-					labelId = 7086;
+					labelId = DirectoryImporterConstants.LoginTestBadServerPathMessageId;
 					break;
 				case TestLocationConfigurationResult.ResultServerConnectionFailed:
-					labelId = 7080;
+					labelId = DirectoryImporterConstants.LoginTestServerConnectionFailedMessageId;
 					break;
 				case TestLocationConfigurationResult.ResultBadDomainName:
-					labelId = 7084;
+					labelId = DirectoryImporterConstants.LoginTestBadDomainNameMessageId;
 					break;
 				case TestLocationConfigurationResult.ResultInvalidUsernameFormat:
-					labelId = 7085;
+					labelId = DirectoryImporterConstants.LoginTestInvalidUsernameFormatMessageId;
 					break;
 			}
 			if (labelId != -1)

@@ -362,7 +362,7 @@ namespace TrackIt.Core.DirectoryImporter
             string rootPath, name;
             SplitPath(path, out rootPath, out name);
             string[] directoryPathParts = rootPath.Split(':');
-            int port = 389;
+            int port = DirectoryImporterConstants.DefaultLDAPPort;
             if (directoryPathParts.Length >= 2)
             {
                 int.TryParse(directoryPathParts[1], out port);
@@ -490,7 +490,7 @@ namespace TrackIt.Core.DirectoryImporter
 
     	public static LdapConnection CreateLdapConnection(DirectoryLocation directoryLocation)
     	{
-    		int port = 389;
+    		int port = DirectoryImporterConstants.DefaultLDAPPort;
     		string serverName;
     		string path;
 
