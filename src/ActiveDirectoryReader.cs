@@ -116,7 +116,7 @@ namespace TrackIt.Core.DirectoryImporter
 			// The objectSid prefix makes the key distinct for each AD account even when the fields
 			// used by the base key match, for example "|objectSid='S-1-5-...'|" followed by the
 			// base key.
-			return String.Format( "|{0}='{1}'|", "objectSid", directoryObject.GetFieldValue( "objectSid" ) ) + base.BuildKey( directoryObject );
+			return String.Format( DirectoryImporterConstants.EntityKeyFormat, DirectoryImporterConstants.PropertyNameSID, directoryObject.GetFieldValue( DirectoryImporterConstants.PropertyNameSID ) ) + base.BuildKey( directoryObject );
 		}
 
 		/// <summary>
@@ -137,7 +137,7 @@ namespace TrackIt.Core.DirectoryImporter
 					, DirectoryLocation.UserName
 					, DirectoryLocation.DecryptedPassword ) )
 				{
-					PropertyValueCollection whenChangedField = directoryEntry.Properties["whenchanged"];
+					PropertyValueCollection whenChangedField = directoryEntry.Properties[DirectoryImporterConstants.PropertyNameADModifyTimeStamp];
 
 					if( whenChangedField != null
 						&& whenChangedField.Count > 0
@@ -146,7 +146,7 @@ namespace TrackIt.Core.DirectoryImporter
 						// This format matches LDAP generalized time, so an ordinal string compare
 						// against the cookie orders by date, e.g. "20240105120000.0Z" sorts after
 						// "20231231235959.0Z".
-						var groupUpdated = ( ( DateTime )whenChangedField[0] ).ToString( "yyyyMMddHHmmss.0Z" );
+						var groupUpdated = ( ( DateTime )whenChangedField[0] ).ToString( DirectoryImporterConstants.IncrementalImportTimestampFormat );
 						isRecentlyUpdated = string.Compare( groupUpdated, DirectoryLocation.IncrementalImportCookie, StringComparison.OrdinalIgnoreCase ) >= 0;
 						// The cookie advances to the newest whenChanged seen; the comparison above
 						// must run first so it uses the earlier cookie value.
@@ -201,7 +201,7 @@ namespace TrackIt.Core.DirectoryImporter
 		/// <returns>True if the specified directory object represents a disabled user account.</returns>
 		protected override bool IsObjectDisabled( DirectoryObject directoryObject )
 		{
-			string userAccountControlValue = directoryObject.GetFieldValue( "userAccountControl" );
+			string userAccountControlValue = directoryObject.GetFieldValue( DirectoryImporterConstants.PropertyNameUserAccountControl );
 			int userAccountControlFlags;
 
 			// A missing or non-numeric userAccountControl counts as enabled.
@@ -213,10 +213,10 @@ namespace TrackIt.Core.DirectoryImporter
 		{
 			// Both conditions must hold: the result has to be a container-like class and the
 			// import item must resolve to a non-empty primary group filter.
-			return ( IsCorrectObjectClass( result, "container" )
-					|| IsCorrectObjectClass( result, "group" )
-					|| IsCorrectObjectClass( result, "organizationalunit" )
-					|| IsCorrectObjectClass( result, "builtindomain" ) )
+			return ( IsCorrectObjectClass( result, DirectoryImporterConstants.ObjectClassContainer )
+					|| IsCorrectObjectClass( result, DirectoryImporterConstants.ObjectClassGroup )
+					|| IsCorrectObjectClass( result, DirectoryImporterConstants.ObjectClassOU )
+					|| IsCorrectObjectClass( result, DirectoryImporterConstants.ObjectClassBuiltinDomain ) )
 				&& ValueUtility.IsNotEmptyOrNullString( DirectorySearchHelper.GetADPrimaryGroupFilterString( importItem.FullPath, DirectoryLocation.UserName, DirectoryLocation.DecryptedPassword ) );
 		}
 
@@ -264,7 +264,7 @@ namespace TrackIt.Core.DirectoryImporter
 			// The cookie is updated for every result checked, including those that are then
 			// rejected as non-users.
 			UpdateIncrementalCookie( this.GetResultUpdateDate( result ) );
-			return IsCorrectSAMAccount( result ) && IsCorrectObjectClass( result, "user" );
+			return IsCorrectSAMAccount( result ) && IsCorrectObjectClass( result, DirectoryImporterConstants.ObjectClassUser );
 		}
 
 		private bool IsCorrectSAMAccount( DirectoryAsyncSearchResult result )
@@ -276,7 +276,7 @@ namespace TrackIt.Core.DirectoryImporter
 
 			// The attribute name is lowercased before the lookup, so the lookup depends on the
 			// attribute collection using lowercase keys.
-			DirectoryAttribute samAccount = result.SearchResultEntry.Attributes["sAMAccountName".ToLower()];
+			DirectoryAttribute samAccount = result.SearchResultEntry.Attributes[DirectoryImporterConstants.PropertyNameSAMAccountName.ToLower()];
 
 			return ( samAccount != null ) && ( samAccount.Count > 0 );
 		}
@@ -299,7 +299,7 @@ namespace TrackIt.Core.DirectoryImporter
 					, DirectorySearchHelper.GetADServerName( directoryLocation )
 					, directoryLocation.UserName
 					, directoryLocation.DecryptedPassword );
-				using ActiveDirectorySchemaClass schema = ActiveDirectorySchemaClass.FindByName( directoryContext, "user" );
+				using ActiveDirectorySchemaClass schema = ActiveDirectorySchemaClass.FindByName( directoryContext, DirectoryImporterConstants.ObjectClassUser );
 
 				// Get the attribute name for every attribute.
 				var schemaAttributes = new StringList();

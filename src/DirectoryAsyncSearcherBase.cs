@@ -55,7 +55,7 @@ namespace TrackIt.Core.DirectoryImporter
         /// </summary>
         protected DirectoryAsyncSearchResult BuildResultItem(SearchResultEntry entry, string baseDN)
         {
-            DirectoryAttribute cnAttr = entry.Attributes["cn"];
+            DirectoryAttribute cnAttr = entry.Attributes[DirectoryImporterConstants.PropertyNameObjectName];
             string dn = entry.DistinguishedName;
             string name = dn;
 
@@ -90,7 +90,7 @@ namespace TrackIt.Core.DirectoryImporter
 
             DirectoryAsyncSearchResult result = new DirectoryAsyncSearchResult(name, dn);
 
-            DirectoryAttribute objClassAttr = entry.Attributes["objectClass"];
+            DirectoryAttribute objClassAttr = entry.Attributes[DirectoryImporterConstants.PropertyNameObjectClass];
             if (objClassAttr != null && objClassAttr.Count > 0)
             {
                 result.Class = (string[]) objClassAttr.GetValues(typeof (string));

@@ -366,8 +366,8 @@ namespace TrackIt.Core.DirectoryImporter
 			var fields = isUser ? directoryLocation.UserFields : directoryLocation.TechnicianFields;
 			// Table and column names are used to build the metadata codes for localized headers in
 			// GetLocalizedColumnName.
-			string tableName = isUser ? "TIUSER" : "STAF";
-			var nameColumn = isUser ? "FULLNAME" : "NAME";
+			string tableName = isUser ? DirectoryImporterConstants.UserTable : DirectoryImporterConstants.TechnicianTable;
+			var nameColumn = isUser ? DirectoryImporterConstants.FullNameColumn : DirectoryImporterConstants.NameColumn;
 
 			var formattedValues = new StringBuilder();
 
@@ -450,7 +450,7 @@ namespace TrackIt.Core.DirectoryImporter
 							formattedValues.AppendFormat("{0}{1}", importSettings.LogValueSeparator, ExtendValueUpdateLength(fieldValue, tempColumnName, maxColumnLengthMap));
 						}
 					}
-					formattedValues.AppendFormat("{0}{1}", importSettings.LogValueSeparator, GetWrappedColumnValue(null, updatedValues, "ID", importSettings));
+					formattedValues.AppendFormat("{0}{1}", importSettings.LogValueSeparator, GetWrappedColumnValue(null, updatedValues, DirectoryImporterConstants.IdColumn, importSettings));
 
 					actualImportCount++;
 				}

@@ -335,10 +335,10 @@ namespace TrackIt.Core.DirectoryImporter
 			switch (directoryType)
 			{
 				case DirectoryType.ActiveDirectory:
-					return "user";
+					return DirectoryImporterConstants.DefaultADUserObjectClass;
 				default:
 					// Every type other than ActiveDirectory gets this class.
-					return "inetOrgPerson";
+					return DirectoryImporterConstants.DefaultLDAPUserObjectClass;
 			}
 		}
 

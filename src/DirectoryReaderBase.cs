@@ -168,7 +168,7 @@ namespace TrackIt.Core.DirectoryImporter
 
         protected virtual string DirectoryLocationPrefix
         {
-            get { return "LDAP://"; }
+            get { return DirectoryImporterConstants.DefaultLocationPrefix; }
         }
 
         public DirectoryLocation DirectoryLocation

@@ -290,9 +290,9 @@ namespace TrackIt.Core.DirectoryImporter
 			if (location.IsEmptyOrNullString())
 				return null;
 
-            if (location.IndexOf("://") == -1)
+            if (location.IndexOf(DirectoryImporterConstants.PrefixSeparator) == -1)
             {
-                location = "LDAP://" + location;
+                location = DirectoryImporterConstants.DefaultLocationPrefix + location;
             }
 			location = EscapeDirectoryPath(location);
 
@@ -329,11 +329,11 @@ namespace TrackIt.Core.DirectoryImporter
 			if (path.IsEmptyOrNullString())
 				return;
 
-            int pos = path.IndexOf("://");
+            int pos = path.IndexOf(DirectoryImporterConstants.PrefixSeparator);
             int startIndex = 0;
             if (pos > 0)
             {
-                startIndex = pos + "://".Length;
+                startIndex = pos + DirectoryImporterConstants.PrefixSeparator.Length;
             }
 
 			int index = path.IndexOf( '/', startIndex );
@@ -390,7 +390,7 @@ namespace TrackIt.Core.DirectoryImporter
 			string primaryGroupToken = null;
 			try
 			{
-				byte[] objectSid = group.Properties["objectSid"].Value as byte[];
+				byte[] objectSid = group.Properties[DirectoryImporterConstants.PropertyNameSID].Value as byte[];
 				if (objectSid != null && objectSid.Length >= 4)
 				{
 					int iPosition = objectSid.Length - 4;
@@ -474,7 +474,7 @@ namespace TrackIt.Core.DirectoryImporter
         {
             try
             {
-                PropertyValueCollection values = de.Properties["distinguishedName"];
+                PropertyValueCollection values = de.Properties[DirectoryImporterConstants.PropertyNameDistinguishedName];
                 if (values.Count > 0)
                 {
                     return values[0].ToString();
@@ -590,7 +590,7 @@ namespace TrackIt.Core.DirectoryImporter
 				domainName = GetCurrentDomainName();
 			}
 
-			if (domainName.StartsWith("LDAP://"))
+			if (domainName.StartsWith(DirectoryImporterConstants.DefaultLocationPrefix))
             {
 			    return GetRootPath(domainName);
 			}

@@ -312,8 +312,8 @@ namespace TrackIt.Core.DirectoryImporter
         {
             ImportItemCollection recursiveItems = new ImportItemCollection();
 
-            recursiveItems.AddRange(GetAllGroupMembers(currentImportItem, result, "member"));
-            recursiveItems.AddRange(GetAllGroupMembers(currentImportItem, result, "uniqueMember"));
+            recursiveItems.AddRange(GetAllGroupMembers(currentImportItem, result, DirectoryImporterConstants.PropertyNameMember));
+            recursiveItems.AddRange(GetAllGroupMembers(currentImportItem, result, DirectoryImporterConstants.PropertyNameUniqueMember));
             return recursiveItems;
         }
 
@@ -344,7 +344,7 @@ namespace TrackIt.Core.DirectoryImporter
 
             // DN of the member appended by the root of the directory.
             importItem.Name = path;
-            string fullPath = string.Format("{0}{1}/{2}", "LDAP://",
+            string fullPath = string.Format("{0}{1}/{2}", DirectoryImporterConstants.DefaultLocationPrefix,
                                                           DirectorySearchHelper.GetRootPath(currentItem.FullPath),
                                                           path);
             importItem.FullPath = fullPath;
@@ -620,8 +620,8 @@ namespace TrackIt.Core.DirectoryImporter
             DateTime cookieDateUtc;
             // The cookie uses the generalized-time form yyyyMMddHHmmss.0Z. If parsing fails, the
             // current UTC time run through DateTimeHelper is used instead.
-            if(!DateTime.TryParseExact(_nextIncrementalImportCookie, "yyyyMMddHHmmss.0Z", 
-                new CultureInfo("en-US"), DateTimeStyles.AdjustToUniversal, out cookieDateUtc))
+            if(!DateTime.TryParseExact(_nextIncrementalImportCookie, DirectoryImporterConstants.IncrementalImportTimestampFormat, 
+                new CultureInfo(DirectoryImporterConstants.DefaultTimeCultureName), DateTimeStyles.AdjustToUniversal, out cookieDateUtc))
             {
                 cookieDateUtc = DateTimeHelper.Get(DateTime.Now.ToUniversalTime(), 
                     DateTimeType.DirectoryImporterUpdatedTime, false);
@@ -629,7 +629,7 @@ namespace TrackIt.Core.DirectoryImporter
 
             // One second is added so the next incremental search excludes the newest entry already
             // imported, while keeping the same fixed-width format.
-            _nextIncrementalImportCookie = cookieDateUtc.AddSeconds(1).ToString("yyyyMMddHHmmss.0Z");
+            _nextIncrementalImportCookie = cookieDateUtc.AddSeconds(1).ToString(DirectoryImporterConstants.IncrementalImportTimestampFormat);
         }
 
         protected void UpdateIncrementalCookie(string updateDate)
@@ -645,8 +645,8 @@ namespace TrackIt.Core.DirectoryImporter
         protected string GetResultUpdateDate(DirectoryAsyncSearchResult result)
         {
             // The creation time is used only when the change time is missing.
-            return GetAttributeStringValue(result, "whenchanged") ??
-                   GetAttributeStringValue(result, "whencreated");
+            return GetAttributeStringValue(result, DirectoryImporterConstants.PropertyNameADModifyTimeStamp) ??
+                   GetAttributeStringValue(result, DirectoryImporterConstants.PropertyNameADCreateTimeStamp);
         }
 
         protected string GetAttributeStringValue(DirectoryAsyncSearchResult result, string propertyName)
@@ -944,15 +944,15 @@ namespace TrackIt.Core.DirectoryImporter
                 // LDAP and ADAM publish their schema.
                 SearchResultEntry result;
                 if (!TryGetSchemaEntry(schemaDN, connection, out result) &&
-                    !TryGetSchemaEntry("cn=schema", connection, out result) &&
-                    !TryGetSchemaEntry("cn=subschema", connection, out result))
+                    !TryGetSchemaEntry(DirectoryImporterConstants.SchemaDN1, connection, out result) &&
+                    !TryGetSchemaEntry(DirectoryImporterConstants.SchemaDN2, connection, out result))
                 {
                     // Cannot find LDAP schema here so there is nothing more to do.
                     return null;
                 }
 
                 // Return the object class definitions
-                DirectoryAttribute oc = result.Attributes["objectClasses"];
+                DirectoryAttribute oc = result.Attributes[DirectoryImporterConstants.PropertyNameSchemaClasses];
                 // A schema entry without objectClasses yields null, the same as a failed lookup.
                 if (oc == null) { return null; }
 
@@ -1004,13 +1004,13 @@ namespace TrackIt.Core.DirectoryImporter
         private static string TryGetSchemaDN(string baseDN, LdapConnection connection)
         {
             SearchResultEntry rootSchemaEntry = FindEntry(baseDN, connection,
-                "subSchemaSubEntry");
+                DirectoryImporterConstants.PropertyNameSubSchemaSubentry);
             try
             {
                 if (rootSchemaEntry != null
-                    && rootSchemaEntry.Attributes.Contains("subSchemaSubEntry"))
+                    && rootSchemaEntry.Attributes.Contains(DirectoryImporterConstants.PropertyNameSubSchemaSubentry))
                 {
-                    return rootSchemaEntry.Attributes["subSchemaSubEntry"][0].ToString();
+                    return rootSchemaEntry.Attributes[DirectoryImporterConstants.PropertyNameSubSchemaSubentry][0].ToString();
                 }
             }
             catch (Exception ex)
@@ -1023,10 +1023,10 @@ namespace TrackIt.Core.DirectoryImporter
 
         private static bool TryGetSchemaEntry(string distinguishedName, LdapConnection connection, out SearchResultEntry result)
         {
-            result = FindEntry(distinguishedName, connection, "objectClasses");
+            result = FindEntry(distinguishedName, connection, DirectoryImporterConstants.PropertyNameSchemaClasses);
             return result != null
-                && result.Attributes["objectClasses"] != null 
-                && result.Attributes["objectClasses"].Count > 0;
+                && result.Attributes[DirectoryImporterConstants.PropertyNameSchemaClasses] != null 
+                && result.Attributes[DirectoryImporterConstants.PropertyNameSchemaClasses].Count > 0;
         }
 
         private static SearchResultEntry FindEntry(string distinguishedName, LdapConnection connection,
@@ -1042,7 +1042,7 @@ namespace TrackIt.Core.DirectoryImporter
                 // A base-scope search reads only the named entry and only the requested attribute.
                 SearchRequest request = new SearchRequest(
                     distinguishedName /*dn*/,
-                    "objectclass=*" /*LDAP query string*/,
+                    DirectoryImporterConstants.DefaultLDAPFilter /*LDAP query string*/,
                     SearchScope.Base,
                     attributeToRetrieve);
                 SearchResponse response = connection.SendRequest(request) as SearchResponse;
