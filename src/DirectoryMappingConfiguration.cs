@@ -99,8 +99,7 @@ namespace TrackIt.Core.DirectoryImporter
 				return stringList;
 			}
 
-			string[] temp = objectClasses.Split(ObjectClassSeparator);
-			foreach (var item in temp)
+			foreach (var item in objectClasses.Split(ObjectClassSeparator))
 			{
 				var value = item.Trim();
 				if (!string.IsNullOrEmpty(value))

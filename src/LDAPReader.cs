@@ -159,7 +159,7 @@ namespace TrackIt.Core.DirectoryImporter
         /// Auto-reset, so each Set releases exactly one wait and the next item's wait starts
         /// blocked again.
         /// </summary>
-        private readonly WaitHandle _waitHandle = new AutoResetEvent(false);
+        private readonly AutoResetEvent _waitHandle = new AutoResetEvent(false);
         #endregion Declarations
 
         #region Ctors
@@ -544,8 +544,7 @@ namespace TrackIt.Core.DirectoryImporter
             byte[] bytes = o as byte[];
             if (bytes != null)
             {
-                Encoding utf8 = Encoding.UTF8;
-                s = utf8.GetString(bytes);
+                s = Encoding.UTF8.GetString(bytes);
             }
             return s;
         }
@@ -693,8 +692,8 @@ namespace TrackIt.Core.DirectoryImporter
         public void OnSearchCompleted(object sender, DirectoryAsyncEventArgs e)
         {
             // When this picked up the search has completed asynchronously.
-            // Setting synchEvent will cause ImportCore() to return.
-            ((AutoResetEvent)_waitHandle).Set();
+            // Setting _waitHandle lets ImportCore() go on with the next item.
+            _waitHandle.Set();
         }
         #endregion IAsyncSearchConsumer Members
 
@@ -963,10 +962,8 @@ namespace TrackIt.Core.DirectoryImporter
                     byte[] bytes = o as byte[];
                     if (bytes != null)
                     {
-                        Encoding ascii = Encoding.ASCII;
                         // Definitions are decoded as ASCII.
-                        string s = ascii.GetString(bytes);
-                        entry = new DirectorySchemaEntry(s);
+                        entry = new DirectorySchemaEntry(Encoding.ASCII.GetString(bytes));
                         // When two definitions share a name, the first one is kept.
                         if (!children.ContainsKey(entry.Name))
                         {
