@@ -79,11 +79,11 @@ namespace TrackIt.Core.DirectoryImporter
                 if (ValueUtility.IsNotEmptyOrNullString(name))
                 {
                     // Splitting into at most two parts keeps any later '=' in the value.
-                    string[] tempNameArray = name.Split(new char[] { '=' }, 2);
+                    string[] nameParts = name.Split(new char[] { '=' }, 2);
 
-                    if (tempNameArray.Length > 1)
+                    if (nameParts.Length > 1)
                     {
-                        name = StringUtility.Unescape(tempNameArray[tempNameArray.Length - 1]);
+                        name = StringUtility.Unescape(nameParts[nameParts.Length - 1]);
                     }
                 }
             }

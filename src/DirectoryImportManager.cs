@@ -445,9 +445,9 @@ namespace TrackIt.Core.DirectoryImporter
 						{
 							// Stored values are keyed by lower-case column names. StringDictionary
 							// also lowercases keys itself, so lookups are case-insensitive anyway.
-							string tempColumnName = field.ColumnName.ToLower();
-							string fieldValue = GetWrappedColumnValue(field, updatedValues, tempColumnName, importSettings);
-							formattedValues.AppendFormat("{0}{1}", importSettings.LogValueSeparator, ExtendValueUpdateLength(fieldValue, tempColumnName, maxColumnLengthMap));
+							string columnNameLower = field.ColumnName.ToLower();
+							string fieldValue = GetWrappedColumnValue(field, updatedValues, columnNameLower, importSettings);
+							formattedValues.AppendFormat("{0}{1}", importSettings.LogValueSeparator, ExtendValueUpdateLength(fieldValue, columnNameLower, maxColumnLengthMap));
 						}
 					}
 					formattedValues.AppendFormat("{0}{1}", importSettings.LogValueSeparator, GetWrappedColumnValue(null, updatedValues, DirectoryImporterConstants.IdColumn, importSettings));
@@ -515,12 +515,12 @@ namespace TrackIt.Core.DirectoryImporter
 				value = value.Trim();	
 			}
 
-			int tmpInt;
+			int currentMaxLength;
 			int valueLength = value.Length;
 			// An unknown column reads as 0, and the map grows here, so a value longer than the
 			// precomputed width widens the column for later rows only. Earlier rows stay narrower.
-			maxColumnLengthMap.TryGetValue(columnName, out tmpInt);
-			if (valueLength > tmpInt)
+			maxColumnLengthMap.TryGetValue(columnName, out currentMaxLength);
+			if (valueLength > currentMaxLength)
 			{
 				maxColumnLengthMap[columnName] = valueLength;
 			}
@@ -567,9 +567,9 @@ namespace TrackIt.Core.DirectoryImporter
 					}
 
 					int valueLength = value.Length;
-					int tmpInt;
-					columns.TryGetValue(columnNameLower, out tmpInt);
-					if (valueLength > tmpInt)
+					int currentMaxLength;
+					columns.TryGetValue(columnNameLower, out currentMaxLength);
+					if (valueLength > currentMaxLength)
 					{
 						columns[columnNameLower] = valueLength;
 					}

@@ -277,16 +277,16 @@ namespace TrackIt.Core.DirectoryImporter
 				//Iterate over all of the items in the section
 				foreach (var itemParameter in itemsSection.GetParameters())
 				{
-					var locationParameter = itemParameter.Value;
+					var importItemConfigurationParameter = itemParameter.Value;
 
 					try
 					{
-						var objectClass = (DirectoryObjectClass)Enum.Parse(typeof(DirectoryObjectClass), locationParameter.GetAttributeValue(_objectClass));
-						var path = locationParameter.GetAttributeValue(_itemPath);
-						var name = locationParameter.GetAttributeValue(_itemName);
+						var objectClass = (DirectoryObjectClass)Enum.Parse(typeof(DirectoryObjectClass), importItemConfigurationParameter.GetAttributeValue(_objectClass));
+						var path = importItemConfigurationParameter.GetAttributeValue(_itemPath);
+						var name = importItemConfigurationParameter.GetAttributeValue(_itemName);
 
 						var licenseAllocationType = LicenseAllocationType.SelfService;
-						var licenseAllocationValue = locationParameter.GetAttributeValue(_licenseAllocationType);
+						var licenseAllocationValue = importItemConfigurationParameter.GetAttributeValue(_licenseAllocationType);
 						if (!ValueUtility.IsEmptyOrNullString(licenseAllocationValue))
 							licenseAllocationType = (LicenseAllocationType)Enum.Parse(typeof(LicenseAllocationType), licenseAllocationValue);
 
@@ -425,21 +425,21 @@ namespace TrackIt.Core.DirectoryImporter
 				fieldsSection.DeleteAllParameters();
 				foreach (var field in fields)
 				{
-					var sectionName = field.FieldName;
-					SetStringAttributeValue(fieldsSection, sectionName, _columnName, field.ColumnName);
-					SetStringAttributeValue(fieldsSection, sectionName, _externalName, field.ExternalName);
-					SetStringAttributeValue(fieldsSection, sectionName, _externalNameFallback, field.ExternalNameFallback);
-					SetStringAttributeValue(fieldsSection, sectionName, _defaultValue, field.DefaultValue);
-					SetStringAttributeValue(fieldsSection, sectionName, _isKeyField, field.IsKeyField.ToString());
-					SetStringAttributeValue(fieldsSection, sectionName, _isMappingEnabled, field.IsMappingEnabled.ToString());
+					var parameterName = field.FieldName;
+					SetStringAttributeValue(fieldsSection, parameterName, _columnName, field.ColumnName);
+					SetStringAttributeValue(fieldsSection, parameterName, _externalName, field.ExternalName);
+					SetStringAttributeValue(fieldsSection, parameterName, _externalNameFallback, field.ExternalNameFallback);
+					SetStringAttributeValue(fieldsSection, parameterName, _defaultValue, field.DefaultValue);
+					SetStringAttributeValue(fieldsSection, parameterName, _isKeyField, field.IsKeyField.ToString());
+					SetStringAttributeValue(fieldsSection, parameterName, _isMappingEnabled, field.IsMappingEnabled.ToString());
 
 					//Other properties are by default true and need not be stored, unless explicitly set to false
 					if (!field.IsVisible)
-						SetStringAttributeValue(fieldsSection, sectionName, _isVisible, field.IsVisible.ToString());
+						SetStringAttributeValue(fieldsSection, parameterName, _isVisible, field.IsVisible.ToString());
 					if (field.UseOnCreation)
-						SetStringAttributeValue(fieldsSection, sectionName, _useOnCreation, field.UseOnCreation.ToString());
+						SetStringAttributeValue(fieldsSection, parameterName, _useOnCreation, field.UseOnCreation.ToString());
 					if (field.MetadataId != -1)
-						SetStringAttributeValue(fieldsSection, sectionName, _metadataId, field.MetadataId.ToString());
+						SetStringAttributeValue(fieldsSection, parameterName, _metadataId, field.MetadataId.ToString());
 				}
 			}
 			catch (Exception ex)
@@ -458,12 +458,12 @@ namespace TrackIt.Core.DirectoryImporter
 				{
 					// Items are renumbered item0, item1 and so on each time, so their stored names
 					// do not stay stable.
-					var sectionName = string.Format(_itemFormat, counter++);
+					var parameterName = string.Format(_itemFormat, counter++);
 
-					itemsSection.SetParameterAttributeValue(sectionName, _objectClass, item.ObjectClass.ToString());
-					itemsSection.SetParameterAttributeValue(sectionName, _itemPath, item.FullPath);
-					itemsSection.SetParameterAttributeValue(sectionName, _itemName, item.Name);
-					itemsSection.SetParameterAttributeValue(sectionName, _licenseAllocationType, item.LicenseAllocation.ToString());
+					itemsSection.SetParameterAttributeValue(parameterName, _objectClass, item.ObjectClass.ToString());
+					itemsSection.SetParameterAttributeValue(parameterName, _itemPath, item.FullPath);
+					itemsSection.SetParameterAttributeValue(parameterName, _itemName, item.Name);
+					itemsSection.SetParameterAttributeValue(parameterName, _licenseAllocationType, item.LicenseAllocation.ToString());
 				}
 			}
 			catch (Exception ex)
@@ -472,11 +472,11 @@ namespace TrackIt.Core.DirectoryImporter
 			}
 		}
 
-		private static void SetStringAttributeValue(ConfigurationSection section, string sectionName, string attributeName, string attributeValue)
+		private static void SetStringAttributeValue(ConfigurationSection section, string parameterName, string attributeName, string attributeValue)
 		{
 			if (!string.IsNullOrEmpty(attributeValue))
 			{
-				section.SetParameterAttributeValue(sectionName, attributeName, attributeValue);
+				section.SetParameterAttributeValue(parameterName, attributeName, attributeValue);
 			}
 		}
 
