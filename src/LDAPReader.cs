@@ -955,7 +955,7 @@ namespace TrackIt.Core.DirectoryImporter
                 // A schema entry without objectClasses yields null, the same as a failed lookup.
                 if (oc == null) { return null; }
 
-                Dictionary<string, DirectorySchemaEntry> children = new Dictionary<string,DirectorySchemaEntry>();
+                Dictionary<string, DirectorySchemaEntry> schemaEntries = new Dictionary<string,DirectorySchemaEntry>();
                 DirectorySchemaEntry entry;
                 foreach (object o in oc)
                 {
@@ -965,29 +965,29 @@ namespace TrackIt.Core.DirectoryImporter
                         // Definitions are decoded as ASCII.
                         entry = new DirectorySchemaEntry(Encoding.ASCII.GetString(bytes));
                         // When two definitions share a name, the first one is kept.
-                        if (!children.ContainsKey(entry.Name))
+                        if (!schemaEntries.ContainsKey(entry.Name))
                         {
-                            children[entry.Name] = entry;
+                            schemaEntries[entry.Name] = entry;
                         }
                     }
                 }
 
                 // Build the parent-child relations of the entries.
-                foreach (string entryName in children.Keys)
+                foreach (string entryName in schemaEntries.Keys)
                 {
-                    entry = children[entryName];
+                    entry = schemaEntries[entryName];
                     DirectorySchemaEntry parentEntry;
                     // Links a class to its parent only when the parent is defined in the same
                     // schema; classes with a missing parent stay unlinked roots.
                     if (!String.IsNullOrEmpty(entry.Superior)
-                        && children.TryGetValue(entry.Superior, out parentEntry))
+                        && schemaEntries.TryGetValue(entry.Superior, out parentEntry))
                     {
                         parentEntry.Children.Add(entry);
                         entry.Parent = parentEntry;
                     }
                 }
 
-                return children;
+                return schemaEntries;
             }
             catch (LdapException ex)
             {
